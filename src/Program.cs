@@ -82,10 +82,16 @@ namespace PostSharp.Installer
 
                         {
                             State state = State.CreateNew();
-                            state.MSBuildInstaller.Install();
-                            // State is saved only after Install finishes; if Install throws, no
-                            // state file exists and rollback will fail to load one.
-                            state.Save(stateFileName);
+                            // State is saved even if Install throws, so rollback can undo the
+                            // files that were already changed.
+                            try
+                            {
+                                state.MSBuildInstaller.Install();
+                            }
+                            finally
+                            {
+                                state.Save(stateFileName);
+                            }
                         }
                         break;
 
@@ -93,8 +99,14 @@ namespace PostSharp.Installer
                     case "uninstall":
                         {
                             State state = State.CreateNew();
-                            state.MSBuildInstaller.Uninstall();
-                            state.Save(stateFileName);
+                            try
+                            {
+                                state.MSBuildInstaller.Uninstall();
+                            }
+                            finally
+                            {
+                                state.Save(stateFileName);
+                            }
                         }
                         break;
 
