@@ -133,7 +133,7 @@ namespace PostSharp.Installer
                     default:
                         Trace.TraceError("Invalid action: {{{0}}}.", action);
                         Usage();
-            return 1;
+                        return 1;
                 }
 
                 return 0;
